@@ -166,6 +166,11 @@ namespace Reprise.Launcher
             return new System.Drawing.Size(rect.Right - rect.Left, rect.Bottom - rect.Top);
         }
 
+        public static System.Drawing.Size Measure(System.Drawing.Graphics g, string text, UiFont font)
+        {
+            return Measure(g, text, font, 0);
+        }
+
         public static System.Drawing.Size Measure(Control control, string text, UiFont font)
         {
             using (System.Drawing.Graphics graphics = control.CreateGraphics())

@@ -516,8 +516,9 @@ namespace Reprise.Launcher
                 else if (tab == "extras") ShowPage(extrasTab);
                 else if (tab == "settings") { ShowPage(extrasTab); extrasList.Selected = settingsItem; }
                 await Task.Delay(300);
-                // Captures the whole window, frame included, as PNG. The window then closes.
-                using (var bmp = new Bitmap(Width, Height)) { DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height)); bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png); }
+                // Captures the whole window, frame included, as PNG, from the screen (Mono's
+                // DrawToBitmap leaves out the child controls). The window then closes.
+                using (var bmp = new Bitmap(Width, Height)) { using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(Location, Point.Empty, Size); bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png); }
                 Close();
             };
         }
