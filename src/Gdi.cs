@@ -173,7 +173,10 @@ namespace Reprise.Launcher
 
         public static System.Drawing.Size Measure(Control control, string text, UiFont font)
         {
-            using (System.Drawing.Graphics graphics = control.CreateGraphics())
+            // Measured on the screen, not through control.CreateGraphics: that would create the
+            // control's window before it has a parent, and Mono then leaves a control hidden
+            // before its parent's window exists outside that parent for good.
+            using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 return Measure(graphics, text, font, 0);
         }
 
