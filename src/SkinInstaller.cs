@@ -37,6 +37,9 @@ namespace Reprise.Launcher
                 progress.Report(-1);
                 string target = Path.Combine(SkinsFolder(build, fallback), skin.Name);
                 await Task.Run(() => Installer.Unpack(archive, target));
+                // a small skin unpacks at once: let the reports posted to the window come in
+                // before the caller shows the result
+                await Task.Yield();
             }
             finally
             {
