@@ -173,9 +173,9 @@ namespace Reprise.Launcher
 
         public static System.Drawing.Size Measure(Control control, string text, UiFont font)
         {
-            // Measured on the screen, not through control.CreateGraphics: that would create the
-            // control's window before it has a parent, and Mono then leaves a control hidden
-            // before its parent's window exists outside that parent for good.
+            // Measured on the screen rather than through control.CreateGraphics, which makes the
+            // control's window early: under Mono a control whose window exists before its
+            // parent's, and that is hidden meanwhile, is never moved into that parent.
             using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero))
                 return Measure(graphics, text, font, 0);
         }
