@@ -245,13 +245,14 @@ namespace Reprise.Launcher
             List<string> lines = new List<string>(File.ReadAllLines(path));
             // Copied so matched keys can be removed; what is left is appended at the end.
             Dictionary<string, string> pending = new Dictionary<string, string>(changes, StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> wanted = new Dictionary<string, string>(pending, StringComparer.OrdinalIgnoreCase);
             for (int at = 0; at < lines.Count; at++)
             {
                 string key, value, replacement;
-                if (Split(lines[at], out key, out value) && pending.TryGetValue(key, out replacement))
+                if (Split(lines[at], out key, out value) && wanted.TryGetValue(key, out replacement))
                 {
-                    // The key keeps the spelling the file already uses, and only its first line is
-                    // replaced.
+                    // The key keeps the spelling the file already uses, and every line of it is
+                    // replaced, since the game reads the last one.
                     lines[at] = key + " = " + replacement;
                     pending.Remove(key);
                 }

@@ -1026,7 +1026,8 @@ namespace Reprise.Launcher
             settingsBuild = build;
             settingsValues = null;
             settingsReaders.Clear();
-            settingsPanel.Controls.Clear();
+            // Disposing a control also takes it out of the panel, and frees its window.
+            while (settingsPanel.Controls.Count > 0) settingsPanel.Controls[0].Dispose();
             saveSettingsButton.Enabled = settingsFileButton.Enabled = false;
             settingsHeader.Text = build == null ? "Game settings" : "Game settings: " + build.DisplayName;
             if (build == null) { settingsNote.Text = "Choose a build on Select first."; return; }

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -145,8 +146,10 @@ namespace Reprise.Launcher
             // Index 0 is the program path, so only real arguments are copied.
             for (int i = 1; i < args.Length; i++)
                 if (args[i] != JustUpdated)
-                    arguments.Append('"').Append(
-                        args[i].Replace("\"", "\\\"")).Append("\" ");
+                    // Backslashes before a quote, or at the end, are doubled so that they stay
+                    // backslashes and the quote still ends the argument.
+                    arguments.Append('"').Append(Regex.Replace(
+                        Regex.Replace(args[i], @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1")).Append("\" ");
             arguments.Append(JustUpdated);
             Process.Start(new ProcessStartInfo(
                 Application.ExecutablePath, arguments.ToString().Trim())

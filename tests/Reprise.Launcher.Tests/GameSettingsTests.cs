@@ -35,13 +35,13 @@ namespace Reprise.Launcher.Tests
         }
 
         [Fact]
-        public void WriteReplacesAKeysFirstLineInItsOwnSpellingAndAppendsTheRest()
+        public void WriteReplacesEveryLineOfAKeyInItsOwnSpellingAndAppendsTheRest()
         {
             string path = SettingsFile(current, "# the game's own", "volumemusic = 50", "VolumeMusic = 60", "Language = en");
 
             GameSettings.Write(current, false, new Dictionary<string, string> { { "VolumeMusic", "70" }, { "DimLevel", "20" } });
 
-            Assert.Equal(new[] { "# the game's own", "volumemusic = 70", "VolumeMusic = 60", "Language = en", "DimLevel = 20" }, File.ReadAllLines(path));
+            Assert.Equal(new[] { "# the game's own", "volumemusic = 70", "VolumeMusic = 70", "Language = en", "DimLevel = 20" }, File.ReadAllLines(path));
         }
 
         [Fact]
